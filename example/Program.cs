@@ -4,13 +4,46 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using Unity.VisualScripting;
 using PlayerBuildProgramLibrary;
 
 static class Program
 {
     static void Main()
     {
+        PortWidgetExample();
         FeatureValidatorExample();
+    }
+
+    // Part 002: the host's part: find each port's widget through [Widget], create it, draw it.
+    static void PortWidgetExample()
+    {
+        Console.WriteLine("== 002 value port widgets");
+        var defaults = new Dictionary<string, object>();
+        var ports = new ValuePort[] { new ValueInput("count", typeof(int), defaults), new ValueInput("target", typeof(int?), defaults), new ValueOutput("sum", typeof(float), defaults) };
+        foreach (var port in ports)
+        {
+            var widgetType = typeof(ValueInputWidget).Assembly.GetTypes()
+                .Single(t => t.GetCustomAttributes(typeof(WidgetAttribute), false).Cast<WidgetAttribute>().Any(a => a.widgetedType == port.GetType()));
+            dynamic widget = Activator.CreateInstance(widgetType);
+            widget.unit = (dynamic)port;
+            Console.WriteLine("{0} {1} ({2}): colour {3}", widgetType.Name, port.key, port.type.Name, widget.color);
+            foreach (var shown in new[] { true, false })
+            {
+                widget.show = shown;
+                widget.connected = true;
+                var connected = widget.handleTexture;
+                widget.connected = false;
+                Console.WriteLine("  shown {0}: connected {1}, unconnected {2}", shown, connected, widget.handleTexture);
+            }
+            if (port is ValueInput)
+            {
+                Metadata metadata = widget.FetchInspectorMetadata();
+                metadata.value = port.type == typeof(int) ? 42 : null;
+                Console.WriteLine("  default value stored under '{0}': {1}", port.key, defaults[port.key] ?? "null");
+            }
+        }
     }
 
     // Part 004: two feature files in a temp folder, then the usage queries.

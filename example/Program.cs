@@ -5,6 +5,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using APIUpdater.Framework.Configuration;
+using APIUpdater.Framework.Core;
+using APIUpdater.Framework.Log;
 using Unity.VisualScripting;
 using PlayerBuildProgramLibrary;
 
@@ -13,7 +16,35 @@ static class Program
     static void Main()
     {
         PortWidgetExample();
+        SourceUpdaterExample();
         FeatureValidatorExample();
+    }
+
+    class ConsoleListener : IAPIUpdaterListener
+    {
+        public void Log(LogLevel level, string format, params object[] args)
+        {
+            if (level >= LogLevel.Warning)
+                Console.WriteLine("  {0}: {1}", level, args.Length == 0 ? format : string.Format(format, args));
+        }
+    }
+
+    // Part 003: one rule moves StringBuilder from an old namespace to System.Text.
+    static void SourceUpdaterExample()
+    {
+        Console.WriteLine("== 003 C# source updater");
+        var config = new ConfigurationProvider();
+        config.MoveToNamespace.Add(new MoveToNamespaceConfig { Source = new TypeReferenceSpec(null, "Old.Text", "StringBuilder"), Target = "System.Text" });
+        var source = new SourceFile { FileName = "Client.cs", Contents = "using Old.Text;\nclass Client { StringBuilder text = new StringBuilder(); }" };
+        var runtime = Path.GetDirectoryName(typeof(object).Assembly.Location);
+        var parameters = new UpdaterParameters
+        {
+            OutputAssemblyPath = "Client.dll",
+            References = new[] { "System.Private.CoreLib.dll", "System.Runtime.dll" }.Select(name => new AssemblyReference { AssemblyPath = Path.Combine(runtime, name) })
+        };
+        Console.WriteLine(source.Contents);
+        foreach (var updated in new CSharpUpdater.CSharpUpdater(config, false, new ConsoleListener()).Update(new[] { source }, parameters))
+            Console.WriteLine("-> {0}:\n{1}", updated.FileName, updated.Contents);
     }
 
     // Part 002: the host's part: find each port's widget through [Widget], create it, draw it.

@@ -8,6 +8,11 @@ using System.Linq;
 using APIUpdater.Framework.Configuration;
 using APIUpdater.Framework.Core;
 using APIUpdater.Framework.Log;
+using AssemblyUpdater.Steps;
+using CodeAnalysis = Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CSharp;
+using Mono.Cecil;
+using Mono.Cecil.Cil;
 using Unity.VisualScripting;
 using PlayerBuildProgramLibrary;
 
@@ -15,6 +20,7 @@ static class Program
 {
     static void Main()
     {
+        AssemblyUpdaterExample();
         PortWidgetExample();
         SourceUpdaterExample();
         FeatureValidatorExample();
@@ -27,6 +33,39 @@ static class Program
             if (level >= LogLevel.Warning)
                 Console.WriteLine("  {0}: {1}", level, args.Length == 0 ? format : string.Format(format, args));
         }
+    }
+
+    static string CompileLibrary(string name, string source, params string[] references)
+    {
+        var runtime = Path.GetDirectoryName(typeof(object).Assembly.Location);
+        var paths = new[] { "System.Private.CoreLib.dll", "System.Runtime.dll" }.Select(file => Path.Combine(runtime, file)).Concat(references);
+        var compilation = CSharpCompilation.Create(name, new[] { CSharpSyntaxTree.ParseText(source) }, paths.Select(path => CodeAnalysis.MetadataReference.CreateFromFile(path)), new CSharpCompilationOptions(CodeAnalysis.OutputKind.DynamicallyLinkedLibrary));
+        var output = Path.Combine(Directory.CreateTempSubdirectory().FullName, name + ".dll");
+        compilation.Emit(output);
+        return output;
+    }
+
+    // Part 001: a client compiled against Calc.Sum is rewritten to call Calc.Add.
+    static void AssemblyUpdaterExample()
+    {
+        Console.WriteLine("== 001 assembly updater step");
+        var library = CompileLibrary("Lib", "namespace Lib { public class Calc { public int Sum(int a, int b) => 0; public int Add(int a, int b) => a + b; } }");
+        var client = CompileLibrary("Client", "public static class Client { public static int Run() => new Lib.Calc().Sum(1, 2); }", library);
+        var resolver = new DefaultAssemblyResolver();
+        resolver.AddSearchDirectory(Path.GetDirectoryName(library));
+        var assembly = AssemblyDefinition.ReadAssembly(client, new ReaderParameters { AssemblyResolver = resolver });
+        var calc = new TypeReferenceSpec(null, "Lib", "Calc");
+        var config = new ConfigurationProvider();
+        config.MemberReferencesToReplace.Add(new MemberReferenceReplacementConfig
+        {
+            Source = new MemberReferenceSpec(calc, "Sum", null, true, null),
+            Target = new MemberReferenceSpec(calc, "Add", new TypeReferenceSpec(null, "System", "Int32"), true, null)
+        });
+        var run = assembly.MainModule.GetType("Client").Methods.Single(m => m.Name == "Run");
+        Instruction Call() => run.Body.Instructions.Single(i => i.Operand is MethodReference called && called.DeclaringType.Name == "Calc" && called.Name != ".ctor");
+        Console.WriteLine("before: {0}", Call());
+        new MemberReferenceReplacer().Execute(new AssemblyUpdaterContext(assembly, config, new ConsoleListener()));
+        Console.WriteLine("after:  {0}", Call());
     }
 
     // Part 003: one rule moves StringBuilder from an old namespace to System.Text.

@@ -14,7 +14,6 @@ using System.Linq;
 using APIUpdater.Framework.Configuration;
 using APIUpdater.Framework.Log;
 using APIUpdater.Framework.Util;
-using APIUpdater.Framework.Versioning;
 using AssemblyUpdater.Extensions;
 using AssemblyUpdater.Util;
 using Mono.Cecil;
@@ -459,7 +458,7 @@ namespace AssemblyUpdater.Steps
         /// </summary>
         private MethodReference ResolveReplacement(MemberReferenceReplacementConfig replacement, TypeReference targetType, MethodReference originalMethod)
         {
-            var resolvedType = targetType.Resolve();
+            var resolvedType = targetType?.Resolve();
             if(resolvedType == null)
             {
                 return null;

@@ -126,9 +126,9 @@ namespace Old {
         config.TypesToReplace.Add(new TypeReplacementConfig { Source = Type("Old", "Tint"), Target = Type("New.Ns", "Hue") });
         config.TypesToReplace.Add(new TypeReplacementConfig { Source = Type("Old", "Pair`1"), Target = Type("New.Ns", "Box`1") });
 
-        var (files, _, _) = Run(config, false, "using Old;\nclass E { Tint t = new Tint(); Old.Pair<Tint> p; }");
+        var (files, _, _) = Run(config, false, "using Old;\nclass E { Tint t = new Tint(); Old.Pair<Tint> p; void M() { var copy = t; } }");
 
-        Assert.Equal("using Old;\nclass E { New.Ns.Hue t = new New.Ns.Hue(); New.Ns.Box<New.Ns.Hue> p; }", files["File0.cs"]);
+        Assert.Equal("using Old;\nclass E { New.Ns.Hue t = new New.Ns.Hue(); New.Ns.Box<New.Ns.Hue> p; void M() { var copy = t; } }", files["File0.cs"]);
     }
 
     [Fact]

@@ -19,9 +19,13 @@ namespace CSharpUpdater.Steps
 		{
 		}
 
+		/// <summary>
+		/// `var` binds to the type it infers, but names none, so it is kept.
+		/// </summary>
 		public override void VisitIdentifierName(IdentifierNameSyntax node)
 		{
-			ReplaceIfConfigured(node, node);
+			if (!node.IsVar)
+				ReplaceIfConfigured(node, node);
 		}
 
 		public override void VisitGenericName(GenericNameSyntax node)

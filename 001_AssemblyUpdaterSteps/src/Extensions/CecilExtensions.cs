@@ -59,17 +59,22 @@ namespace AssemblyUpdater.Extensions
 
         public static MemberReferenceSpec AsReferenceSpec(this FieldReference field)
         {
-            return new MemberReferenceSpec(field.DeclaringType.AsReferenceSpec(), field.Name, field.FieldType.AsReferenceSpec(), false, new List<TypeReferenceSpec>());
+            return NonMethodSpec(field, field.FieldType);
         }
 
         public static MemberReferenceSpec AsReferenceSpec(this PropertyDefinition property)
         {
-            return new MemberReferenceSpec(property.DeclaringType.AsReferenceSpec(), property.Name, property.PropertyType.AsReferenceSpec(), false, new List<TypeReferenceSpec>());
+            return NonMethodSpec(property, property.PropertyType);
         }
 
         public static MemberReferenceSpec AsReferenceSpec(this EventDefinition evt)
         {
-            return new MemberReferenceSpec(evt.DeclaringType.AsReferenceSpec(), evt.Name, evt.EventType.AsReferenceSpec(), false, new List<TypeReferenceSpec>());
+            return NonMethodSpec(evt, evt.EventType);
+        }
+
+        static MemberReferenceSpec NonMethodSpec(MemberReference member, TypeReference type)
+        {
+            return new MemberReferenceSpec(member.DeclaringType.AsReferenceSpec(), member.Name, type.AsReferenceSpec(), false, new List<TypeReferenceSpec>());
         }
 
         /// <summary>

@@ -6,7 +6,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using APIUpdater.Framework.Configuration;
-using APIUpdater.Framework.Util;
 using CSharpUpdater.Extensions;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
@@ -31,9 +30,7 @@ namespace CSharpUpdater.Steps
 
 		protected override void ApplyNonTrivialReplacement(SimpleNameSyntax nodeToReplace, SymbolInfo resolved, PropertyReplacementConfig replacement)
 		{
-			var componentType = replacement.Target.TypeQualifiedName.ILToSourceCodeName()
-				.QualifyAsRequired(replacement.Target.DeclaredNamespace, Usings, GetSemanticModel(nodeToReplace.SyntaxTree));
-			UpdateCollector.Replace(nodeToReplace.AsSourceRange(), $"GetComponent<{componentType}>()");
+			UpdateCollector.Replace(nodeToReplace.AsSourceRange(), $"GetComponent<{SourceNameFor(replacement.Target, nodeToReplace)}>()");
 		}
 	}
 }

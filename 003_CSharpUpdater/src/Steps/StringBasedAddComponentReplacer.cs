@@ -9,7 +9,6 @@ using System.Linq;
 using APIUpdater.Framework.Configuration;
 using APIUpdater.Framework.Core.Replacements;
 using APIUpdater.Framework.Log;
-using APIUpdater.Framework.Util;
 using CSharpUpdater.Extensions;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
@@ -51,9 +50,7 @@ namespace CSharpUpdater.Steps
 				return;
 			}
 
-			var spec = type.AsTypeReferenceSpec();
-			var typeArgument = spec.TypeQualifiedName.ILToSourceCodeName()
-				.QualifyAsRequired(spec.DeclaredNamespace, Usings, GetSemanticModel(nodeToReplace.SyntaxTree));
+			var typeArgument = SourceNameFor(type.AsTypeReferenceSpec(), nodeToReplace);
 			var range = new SourceRange(nodeToReplace.AsSourceRange().Start, invocation.ArgumentList.AsSourceRange().End);
 			UpdateCollector.Replace(range, $"{nodeToReplace.Identifier.Text}<{typeArgument}>()");
 		}

@@ -5,8 +5,6 @@
  * A generic name keeps its type arguments, which are walked in turn.
  */
 using System.Linq;
-using APIUpdater.Framework.Core.Replacements;
-using APIUpdater.Framework.Util;
 using CSharpUpdater.Extensions;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
@@ -65,9 +63,7 @@ namespace CSharpUpdater.Steps
 			if (config == null)
 				return false;
 
-			var targetName = config.Target.TypeQualifiedName.ILToSourceCodeName()
-				.QualifyAsRequired(config.Target.DeclaredNamespace, Usings, GetSemanticModel(node.SyntaxTree));
-			UpdateCollector.Replace(node.AsSourceRangeWithExplicitEndLocation(lastName.Identifier), targetName);
+			UpdateCollector.Replace(node.AsSourceRangeWithExplicitEndLocation(lastName.Identifier), SourceNameFor(config.Target, node));
 
 			if (lastName is GenericNameSyntax generic)
 				Visit(generic.TypeArgumentList);

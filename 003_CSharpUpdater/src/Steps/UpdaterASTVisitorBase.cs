@@ -7,6 +7,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using APIUpdater.Framework.Configuration;
+using APIUpdater.Framework.Util;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
@@ -53,6 +54,13 @@ namespace CSharpUpdater.Steps {
 		/// </summary>
 		protected SymbolInfo TypeSymbolInfoFor(SyntaxNode node) {
 			return SymbolInfoFor(node);
+		}
+
+		/// <summary>
+		/// The type's name as written in C#, qualified as the usings of the file holding node require.
+		/// </summary>
+		protected string SourceNameFor(TypeReferenceSpec type, SyntaxNode node) {
+			return type.TypeQualifiedName.ILToSourceCodeName().QualifyAsRequired(type.DeclaredNamespace, Usings, GetSemanticModel(node.SyntaxTree));
 		}
 
 		static ISet<string> NamespacesInScope(CompilationUnitSyntax unit) {

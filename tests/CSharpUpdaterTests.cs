@@ -202,5 +202,9 @@ namespace Old {
         Assert.False(log.Has(LogLevel.Error, "categorizing"));
 
         Assert.Equal(4, Run(config, true, sources).Updater.VisitedSourcesCount);
+
+        config.MemberReferencesToReplace.Add(new MemberReferenceReplacementConfig { Source = Member(Type("Old", "Api"), "Version"), Target = Member(Type("New.Ns", "Api"), "Current", false) });
+        Assert.True(Run(config, false, "class R { int a = Old.Api.Get(); }", "class V { int v = Old.Api.Version(); }").Updater.RequiresMorePasses);
+        Assert.True(Run(config, false, "class W { int a = Old.Api.Get(); int v = Old.Api.Version(); }").Updater.RequiresMorePasses);
     }
 }

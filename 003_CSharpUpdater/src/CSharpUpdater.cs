@@ -101,7 +101,7 @@ namespace CSharpUpdater {
 				// The lock guards the shared result list, the RequiresMorePasses property and the
 				// write into the SourceFile.
 				lock (updatedFiles) {
-					RequiresMorePasses = requiresMorePasses;
+					RequiresMorePasses |= requiresMorePasses;
 					// Edits are applied to the tree's text and written back into the input
 					// SourceFile, which is what gets returned. The null id works because
 					// ReplacementCollector hands back the same list for any id.

@@ -52,7 +52,8 @@ namespace Unity.VisualScripting
         {
             get
             {
-                var hash = (uint)StringComparer.Ordinal.GetHashCode(type.FullName);
+                uint hash = 0;
+                foreach (var c in type.FullName) hash = hash * 31 + c;
                 return new Color((hash & 0xFF) / 255f, ((hash >> 8) & 0xFF) / 255f, ((hash >> 16) & 0xFF) / 255f);
             }
         }

@@ -45,7 +45,7 @@ namespace CSharpUpdater.Steps
 			string fullyQualifiedName = ReplacementFullyQualifiedNameFor(resolved.Symbol, config, semanticModel);
 			UpdateCollector.Replace(replacementRange, fullyQualifiedName);
 			// Lets a rule ask for another update round after this edit.
-			RequiresAnotherPass = config.ForceUpdateRound;
+			RequiresAnotherPass |= config.ForceUpdateRound;
 		}
 
 		static SourceRange ReplacementRangeFor(ISymbol resolved, SimpleNameSyntax nodeToReplace, MemberReferenceReplacementConfig replacement)

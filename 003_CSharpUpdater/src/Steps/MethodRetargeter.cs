@@ -43,7 +43,7 @@ namespace CSharpUpdater.Steps
 			// Only the method name token is renamed, leaving the swapped receiver and arguments in
 			// place.
 			UpdateCollector.Replace(nodeToReplace.AsSourceRange(), replacement.Target.MemberName);
-			RequiresAnotherPass = replacement.ForceUpdateRound;
+			RequiresAnotherPass |= replacement.ForceUpdateRound;
 		}
 
 		protected override MethodRetargetConfig ConfigFor(IEnumerable<MethodRetargetConfig> candidates, MemberReferenceSpec member)

@@ -377,9 +377,8 @@ namespace CSharpUpdater.Steps
 		void ReportUpdateApplied(MoveToNamespaceConfig config)
 		{
 			movedFromNamespaces.Add(config.Source.Namespace);
-			// The flag is assigned, not combined, so it ends up with the ForceUpdateRound of the
-			// last move applied.
-			RequiresAnotherPass = config.ForceUpdateRound;
+			// The flag is combined, so any move with ForceUpdateRound asks for another round.
+			RequiresAnotherPass |= config.ForceUpdateRound;
 			UpdaterContext.State |= APIUpdaterState.ContainsBrokenAPI;
 		}
 

@@ -60,7 +60,9 @@ public static class Client {
         c.count = 2;
         c.Reset();
         int big = c.Count();
-        return string.Join("","", c.Sum(1, 2), size, c.Version(), c.Double(4), Calc.Make<string>(), c.total, big, c.Log, fired);
+        System.Func<int, int> twice = c.Double;
+        System.Func<int> version = c.Version;
+        return string.Join("","", c.Sum(1, 2), size, c.Version(), c.Double(4), Calc.Make<string>(), c.total, big, c.Log, fired, twice(5), version());
     }
 }";
 
@@ -127,7 +129,7 @@ public static class Client {
         var loader = new AssemblyLoadContext("updated", true);
         loader.LoadFromAssemblyPath(library);
         var run = loader.LoadFromAssemblyPath(path).GetType("Client").GetMethod("Run");
-        Assert.Equal("3,5,3,8,String,2,7,cleared,1", run.Invoke(null, null));
+        Assert.Equal("3,5,3,8,String,2,7,cleared,1,10,3", run.Invoke(null, null));
         loader.Unload();
     }
 

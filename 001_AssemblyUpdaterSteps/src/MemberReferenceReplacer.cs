@@ -384,15 +384,19 @@ namespace AssemblyUpdater.Steps
         }
 
         /// <summary>
-        /// For ldftn the opcode is kept with the new operand, and a preceding ldnull supplies the
-        /// null target object that a delegate over a static method takes. Every other opcode
+        /// For ldftn the opcode is kept with the new operand. For a static method that is not an
+        /// extension the receiver was popped, so a preceding ldnull supplies the null target object
+        /// the delegate takes; an extension method's receiver stays as its target. Every other opcode
         /// becomes a plain call, since a static method has no virtual dispatch.
         /// </summary>
         private Instruction ReplaceInstanceMemberWithStatic(Instruction inst, ILProcessor ilProcessor, MethodReference resolvedTarget)
         {
             if (inst.OpCode == OpCodes.Ldftn)
             {
-                ilProcessor.InsertBefore(inst, Instruction.Create(OpCodes.Ldnull));
+                if (!resolvedTarget.Resolve().IsExtensionMethod())
+                {
+                    ilProcessor.InsertBefore(inst, Instruction.Create(OpCodes.Ldnull));
+                }
                 inst.Operand = updateContext.Assembly.MainModule.ImportReference(resolvedTarget);
             }
             else

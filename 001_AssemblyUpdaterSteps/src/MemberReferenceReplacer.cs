@@ -290,7 +290,8 @@ namespace AssemblyUpdater.Steps
                 if (originalReference.HasThis && resolved.IsStatic)
                 {
                     // Pop self off the stack which now represents the first argument of the replacement.
-                    if (!resolved.IsExtensionMethod())
+                    var receiverPopped = !resolved.IsExtensionMethod();
+                    if (receiverPopped)
                     {
                         ilProcessor.InsertBefore(inst, Instruction.Create(OpCodes.Pop));
                     }
@@ -298,7 +299,7 @@ namespace AssemblyUpdater.Steps
                     // Non-ldftn opcodes are replaced by a new call instruction, so inst is
                     // reassigned and the later insertions anchor on the instruction actually in
                     // the body.
-                    inst = ReplaceInstanceMemberWithStatic(inst, ilProcessor, replacement);
+                    inst = ReplaceInstanceMemberWithStatic(inst, ilProcessor, replacement, receiverPopped);
                 }
                 else
                 {
@@ -384,16 +385,16 @@ namespace AssemblyUpdater.Steps
         }
 
         /// <summary>
-        /// For ldftn the opcode is kept with the new operand. For a static method that is not an
-        /// extension the receiver was popped, so a preceding ldnull supplies the null target object
-        /// the delegate takes; an extension method's receiver stays as its target. Every other opcode
+        /// For ldftn the opcode is kept with the new operand. When the receiver was popped, a
+        /// preceding ldnull supplies the null target object the delegate takes; an extension
+        /// method's receiver stays on the stack as its target. Every other opcode
         /// becomes a plain call, since a static method has no virtual dispatch.
         /// </summary>
-        private Instruction ReplaceInstanceMemberWithStatic(Instruction inst, ILProcessor ilProcessor, MethodReference resolvedTarget)
+        private Instruction ReplaceInstanceMemberWithStatic(Instruction inst, ILProcessor ilProcessor, MethodReference resolvedTarget, bool receiverPopped)
         {
             if (inst.OpCode == OpCodes.Ldftn)
             {
-                if (!resolvedTarget.Resolve().IsExtensionMethod())
+                if (receiverPopped)
                 {
                     ilProcessor.InsertBefore(inst, Instruction.Create(OpCodes.Ldnull));
                 }

@@ -98,10 +98,11 @@ namespace Old {
         var config = new ConfigurationProvider();
         config.MethodRetargets.Add(new MethodRetargetConfig { Source = Member(pipe, "CopyTo"), Target = Member(pipe, "CopyFrom"), ArgumentToReplace = 0 });
 
-        var (files, log, _) = Run(config, false, "using System;\nusing Old;\nclass F { void Run(Pipe a, Pipe b) { a.CopyTo(b); Action<Pipe> copy = a.CopyTo; } }");
+        var (files, log, _) = Run(config, false, "using System;\nusing Old;\nclass F { void Run(Pipe a, Pipe b) { a.CopyTo(b); Action<Pipe> copy = a.CopyTo; a?.CopyTo(b); } }");
 
-        Assert.Equal("using System;\nusing Old;\nclass F { void Run(Pipe a, Pipe b) { b.CopyFrom(a); Action<Pipe> copy = a.CopyTo; } }", files["File0.cs"]);
+        Assert.Equal("using System;\nusing Old;\nclass F { void Run(Pipe a, Pipe b) { b.CopyFrom(a); Action<Pipe> copy = a.CopyTo; a?.CopyTo(b); } }", files["File0.cs"]);
         Assert.True(log.Has(LogLevel.Warning, "'a.CopyTo'"));
+        Assert.True(log.Has(LogLevel.Warning, "'.CopyTo'"));
     }
 
     [Fact]

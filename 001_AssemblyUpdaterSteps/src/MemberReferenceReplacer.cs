@@ -103,9 +103,7 @@ namespace AssemblyUpdater.Steps
                 return;
             }
 
-            // The edit itself runs later from PostProcessors, but the update is reported now.
             ApplyReplacement(methodReference, replacement, context, resolved, inst);
-            ReportUpdateApplied(replacement.ForceUpdateRound);
         }
 
         /// <summary>
@@ -129,6 +127,9 @@ namespace AssemblyUpdater.Steps
             // Create new member reference
             var newName = replacement.Target.MemberName;
             var resolvedTargetType = ResolvedTargetType(replacement, fieldReference);
+            // Null when the target type does not resolve; the instruction then keeps its old
+            // operand.
+            if (resolvedTargetType == null) return;
             // The field type goes through the TypesToReplace mapping and is imported into the
             // field's own module.
             var newType = fieldReference.Module.ImportReference(ResolvePossibleMappedType(fieldReference.FieldType, fieldReference.FieldType));
@@ -261,7 +262,8 @@ namespace AssemblyUpdater.Steps
 
         /// <summary>
         /// Resolves the replacement definition first so its static and instance nature is known,
-        /// then queues a closure that edits the caller's body around inst.
+        /// then queues a closure that edits the caller's body around inst. The edit runs later
+        /// from PostProcessors, but the update is reported now, once it is queued.
         /// </summary>
         protected virtual void ApplyReplacement(MethodReference originalReference, MemberReferenceReplacementConfig configuredReplacement, Context context, MethodReference replacement, Instruction inst)
         {
@@ -325,6 +327,7 @@ namespace AssemblyUpdater.Steps
                 InjectNumericConversions(originalReference, configuredReplacement, caller, inst);
                 updateContext.Listener.Log(LogLevel.Information, "Member '{0}' replaced with '{1}' in method '{2}'.", originalReference.FullName, replacement.FullName, caller.Method.FullName);
             });
+            ReportUpdateApplied(configuredReplacement.ForceUpdateRound);
         }
 
         /// <summary>
@@ -423,8 +426,8 @@ namespace AssemblyUpdater.Steps
         /// <summary>
         /// A simple name replacement targets the updated source type, and any other replacement
         /// targets the configured declaring type. Either way the result is resolved to a definition
-        /// and, if the original declaring type was a generic instance such as Box&lt;int&gt;,
-        /// re-instantiated with the same arguments.
+        /// (null when it does not resolve) and, if the original declaring type was a generic
+        /// instance such as Box&lt;int&gt;, re-instantiated with the same arguments.
         /// </summary>
         private TypeReference ResolvedTargetType(MemberReferenceReplacementConfig replacement, MemberReference originalMember)
         {
@@ -434,7 +437,7 @@ namespace AssemblyUpdater.Steps
             TypeReference targetType = (replacement.IsSimpleNameReplacement() ? replacement.UpdatedSourceTypeReference(updateContext.Configuration) : replacement.Target.DeclaringType).AsTypeReference(originalMember.Module, resolutionScope);
             var resolved = ResolveTypeDefinition(targetType);
 
-            if (originalMember.DeclaringType.IsGenericInstance)
+            if (resolved != null && originalMember.DeclaringType.IsGenericInstance)
             {
                 var generic = (GenericInstanceType)originalMember.DeclaringType;
                 return resolved.MakeGenericInstanceType(generic.GenericArguments.ToArray());

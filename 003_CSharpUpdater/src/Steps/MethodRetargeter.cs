@@ -23,13 +23,13 @@ namespace CSharpUpdater.Steps
 		protected override void ApplyNonTrivialReplacement(SimpleNameSyntax nodeToReplace, SymbolInfo resolved, MethodRetargetConfig replacement)
 		{
 			var invocation = nodeToReplace.Parent.Parent as InvocationExpressionSyntax;
-			if (invocation == null)
+			if (invocation == null || !(invocation.Expression is MemberAccessExpressionSyntax))
 			{
 				LoggingService.LogInvalidExpressionInMethodRetargeting(UpdaterContext.Listener, nodeToReplace.Parent.ToString(), nodeToReplace.PathAndLocation(), replacement.ToString());
 				return;
 			}
-			// The callee is assumed to be a member access; its Expression is the receiver being
-			// swapped.
+			// The callee is a member access, as checked above (not a `?.` member binding); its
+			// Expression is the receiver being swapped.
 			var memberAccessToInstanceExpression = (MemberAccessExpressionSyntax)invocation.Expression;
 			// ArgumentToReplace is a zero-based argument index; ElementAt throws if it is out of
 			// range.

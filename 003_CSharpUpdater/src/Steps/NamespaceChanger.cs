@@ -87,9 +87,10 @@ namespace CSharpUpdater.Steps
 		public override void VisitNamespaceDeclaration(NamespaceDeclarationSyntax node)
 		{
 			// Each namespace declaration starts with an empty alias map, so the aliases declared
-			// inside it are the ones the lookups see while its members are visited.
-			aliasedTypes = new Dictionary<string, UsingDirectiveSyntax>();
+			// inside it are the ones the lookups see while its members are visited; the enclosing
+			// map is kept on the stack and restored when the declaration ends.
 			aliasedTypesStack.Push(aliasedTypes);
+			aliasedTypes = new Dictionary<string, UsingDirectiveSyntax>();
 			base.VisitNamespaceDeclaration(node);
 			aliasedTypes = aliasedTypesStack.Pop();
 		}

@@ -148,16 +148,16 @@ namespace CSharpUpdater {
 				LanguageVersion.CSharp9,
 				DocumentationMode.Parse, SourceCodeKind.Regular, parameters.Defines);
 
-			var syntaxTress = new SyntaxTree[inputs.Length];
+			var syntaxTrees = new SyntaxTree[inputs.Length];
 
 			Parallel.For(0, inputs.Length, index => {
-				syntaxTress[index] = SyntaxFactory.ParseSyntaxTree(inputs[index].Contents, options,
+				syntaxTrees[index] = SyntaxFactory.ParseSyntaxTree(inputs[index].Contents, options,
 					inputs[index].FileName);
 			});
 
 			var results = new Dictionary<SyntaxTree, SourceFile>(inputs.Length);
 			for (int i = 0; i < inputs.Length; i++) {
-				results[syntaxTress[i]] = inputs[i];
+				results[syntaxTrees[i]] = inputs[i];
 			}
 
 			return results;
@@ -167,12 +167,12 @@ namespace CSharpUpdater {
 		/// Diagnostics mentioning "(UnityUpgradable)" go to the obsolete-usage check and are kept
 		/// out of the error log; every other error is logged one by one.
 		/// </summary>
-		static void ReportCompilerErrors(CSharpCompilation compilationUnit, IAPIUpdaterListener logger) {
-			var allCompileErrors = compilationUnit.GetDiagnostics();
+		static void ReportCompilerErrors(CSharpCompilation compilation, IAPIUpdaterListener logger) {
+			var allCompileErrors = compilation.GetDiagnostics();
 
 			var customErrors = allCompileErrors.Where(err => err.GetMessage().Contains("(UnityUpgradable)"));
 
-			ReportUnsupportedUsage(compilationUnit, logger, customErrors);
+			ReportUnsupportedUsage(compilation, logger, customErrors);
 
 			var realCompileErrors = allCompileErrors.Except(customErrors).Where(err => err.Severity == DiagnosticSeverity.Error);
 
@@ -188,13 +188,11 @@ namespace CSharpUpdater {
 		/// here, including one from a changed Roslyn layout, is logged as an error, so the update
 		/// continues.
 		/// </summary>
-		static void ReportUnsupportedUsage(CSharpCompilation compilationUnit, IAPIUpdaterListener logger, IEnumerable<Diagnostic> upgradableErrors) {
+		static void ReportUnsupportedUsage(CSharpCompilation compilation, IAPIUpdaterListener logger, IEnumerable<Diagnostic> upgradableErrors) {
 			try {
-				var obsoleteTypeMemberUsedHashCode = "CS0619".GetHashCode();
-
 				// error 'CS0619': ''x'' is obsolete: 'x': type/member' - where x is some member or type
 				// we grab any source code type from the args and that compile error - if recursion, that type will be in the source code from the same project
-				foreach (var compilerError in upgradableErrors.Where(err => err.Id.GetHashCode() == obsoleteTypeMemberUsedHashCode)) {
+				foreach (var compilerError in upgradableErrors.Where(err => err.Id == "CS0619")) {
 					var arguments = ((IList<Object>) compilerError.GetType()
 					                                              .GetProperty("Arguments", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
 					                                              .GetValue(compilerError));
@@ -211,7 +209,7 @@ namespace CSharpUpdater {
 						var locations = (ImmutableArray<Location>) locationsProperty.GetValue(sourceType);
 
 						// this probably only happens if you're referencing source from another project
-						var sourceTree = compilationUnit.SyntaxTrees.SingleOrDefault(st => locations.Select(l => l == null ? null : l.SourceTree?.FilePath).Contains(st.FilePath));
+						var sourceTree = compilation.SyntaxTrees.SingleOrDefault(st => locations.Select(l => l == null ? null : l.SourceTree?.FilePath).Contains(st.FilePath));
 
 						if (sourceTree != null)
 							logger.Log(LogLevel.Warning, $"'{compilerError.Location.SourceTree.FilePath}' uses obsolete type/member '{sourceType}' (declared in '{sourceTree.FilePath}') from the same project; this is not supported and will lead to ApiUpdater recursion errors. Please, change this manually.");
@@ -227,7 +225,7 @@ namespace CSharpUpdater {
 				references
 					.Select(@ref => MetadataReference.CreateFromFile(@ref.AssemblyPath,
 						new MetadataReferenceProperties(aliases: @ref.Aliases != null
-							? ImmutableArray.ToImmutableArray(@ref.Aliases)
+							? @ref.Aliases.ToImmutableArray()
 							: ImmutableArray<string>.Empty)))
 					.ToList();
 		}

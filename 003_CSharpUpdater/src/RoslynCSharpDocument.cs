@@ -28,9 +28,9 @@ namespace CSharpUpdater {
 
                 index++;
 
-                bool crlf = c == '\r' && index < _text.Length && _text[index] != '\n';
+                bool loneCarriageReturn = c == '\r' && index < _text.Length && _text[index] != '\n';
 
-                if (c == '\n' || crlf) {
+                if (c == '\n' || loneCarriageReturn) {
                     line++;
                     column = 1;
                     continue;

@@ -29,12 +29,9 @@ namespace CSharpUpdater.Steps
 
 		protected override IEnumerable<MemberReferenceReplacementConfig> CandidateConfigurationsMatchingMemberName(string name)
 		{
-			// Hash codes are compared instead of the strings; equal names always hash equal, so no
-			// rule whose source name matches is dropped here.
-			int nameHashcode = name.GetHashCode();
 			return
 				from mrr in Configuration.MemberReferencesToReplace
-				where mrr.Source.MemberName.GetHashCode() == nameHashcode
+				where mrr.Source.MemberName == name
 				select mrr;
 		}
 

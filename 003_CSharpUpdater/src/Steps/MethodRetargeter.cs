@@ -54,10 +54,9 @@ namespace CSharpUpdater.Steps
 
 		protected override IEnumerable<MethodRetargetConfig> CandidateConfigurationsMatchingMemberName(string name)
 		{
-			int nameHashCode = name.GetHashCode();
 			return
 				from mr in Configuration.MethodRetargets
-				where  mr.Source.MemberName.GetHashCode() == nameHashCode
+				where  mr.Source.MemberName == name
 				select mr;
 		}
 	}

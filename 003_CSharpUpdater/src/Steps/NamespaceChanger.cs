@@ -107,7 +107,7 @@ namespace CSharpUpdater.Steps
 			if (node.Alias != null) {
 				// Keyed by the alias identifier. Dictionary.Add throws if the same alias name is
 				// added twice to one map.
-				aliasedTypes.Add(((SimpleNameSyntax)node.Alias.Name).Identifier.Text, node);
+				aliasedTypes.Add(node.Alias.Name.Identifier.Text, node);
 				// Only the aliased name is visited, so the alias target can itself be moved. Alias
 				// directives are never put in unusedNamespace; HandleAlias decides what happens to
 				// them instead.
@@ -197,9 +197,7 @@ namespace CSharpUpdater.Steps
         
         public override void VisitInvocationExpression(InvocationExpressionSyntax node)
         {
-	        ExpressionSyntax invokedMethodMemberAccess = node.Expression;
-	        
-			var mae = invokedMethodMemberAccess as MemberAccessExpressionSyntax;
+			var mae = node.Expression as MemberAccessExpressionSyntax;
 			if (mae != null) {
 				var targetType = GetSemanticModel(node.SyntaxTree).GetTypeInfo(mae.Expression);
 				
@@ -284,7 +282,7 @@ namespace CSharpUpdater.Steps
 				.SingleOrDefault(m => m.IsExtensionMethod && m.Parameters.Length == node.ArgumentList.Arguments.Count + 1);
 
 			// extension method not found in movedType or targetType is not an extension method target
-			if (resolvedExtensionCandidate == null || targetType.Type == null || resolvedExtensionCandidate.Parameters.First().Type.GetHashCode() != targetType.Type.GetHashCode())
+			if (resolvedExtensionCandidate == null || targetType.Type == null || !SymbolEqualityComparer.Default.Equals(resolvedExtensionCandidate.Parameters.First().Type, targetType.Type))
 				return false;
 			
 			// Argument types and the remaining parameter types are compared as sets in both
@@ -528,17 +526,16 @@ namespace CSharpUpdater.Steps
 		{
 			// The name is resolved as written before any edit. A name that binds to nothing cannot
 			// clash.
-			var tsi = TypeSymbolInfoFor(toBeResolved);
+			var typeSymbolInfo = TypeSymbolInfoFor(toBeResolved);
 
-			if (tsi.Symbol == null && tsi.CandidateSymbols.Length == 0)
+			if (typeSymbolInfo.Symbol == null && typeSymbolInfo.CandidateSymbols.Length == 0)
 				return false;
 
-			var conflictingSymbolName = config.Source.EntityName;
-			var conflictingType = (tsi.Symbol ?? tsi.CandidateSymbols.FirstOrDefault());
+			var conflictingType = (typeSymbolInfo.Symbol ?? typeSymbolInfo.CandidateSymbols.FirstOrDefault());
 
 			// This hack deals with roslyn semantic model queries returning incosistent values and breaking on nuget.exe in .NET FW and its .NET native build
 			// it works around a specific case where the type has no reference whatsoever to the symbol and thus the semantic model doesn't have a symbol yet
-			var arrayConflictingType = tsi.Symbol as IArrayTypeSymbol;
+			var arrayConflictingType = typeSymbolInfo.Symbol as IArrayTypeSymbol;
 			// For an array type, the element type is checked instead, and an unknown element type
 			// counts as no clash.
 			if (arrayConflictingType != null) {

@@ -350,9 +350,9 @@ namespace AssemblyUpdater.Steps
         /// AssemblyResolutionException is logged as a warning and also yields null, while other
         /// exceptions propagate.
         /// </summary>
-        private TypeDefinition ResolveIgnoringAssemblyResolutionFailures(TypeReference tbr)
+        private TypeDefinition ResolveIgnoringAssemblyResolutionFailures(TypeReference typeReference)
         {
-            var scope = tbr.Scope as AssemblyNameReference;
+            var scope = typeReference.Scope as AssemblyNameReference;
             if(scope != null && scope.IsWindowsRuntime)
             {
                 return null;
@@ -362,12 +362,12 @@ namespace AssemblyUpdater.Steps
             {
                 // GetElementType strips generic instances, arrays and by-ref wrappers, so the
                 // underlying definition is what gets resolved.
-                return tbr.GetElementType().Resolve();
+                return typeReference.GetElementType().Resolve();
             }
             catch (AssemblyResolutionException)
             {
                 updateContext.Listener.Log(LogLevel.Warning,
-                    "Failed to resolve assembly {0} when resolving type {1}.", scope.FullName, tbr.FullName);
+                    "Failed to resolve assembly {0} when resolving type {1}.", scope.FullName, typeReference.FullName);
             }
 
             return null;
@@ -524,8 +524,8 @@ namespace AssemblyUpdater.Steps
         /// </summary>
         private TypeReference ResolvePossibleMappedType(TypeReference typeReference, TypeReference scope)
         {
-            var typeRef = typeReference.GetElementType().AsReferenceSpec();
-            var mapped = updateContext.Configuration.TypesToReplace.FirstOrDefault(c => c.Source.Matches(typeRef));
+            var typeSpec = typeReference.GetElementType().AsReferenceSpec();
+            var mapped = updateContext.Configuration.TypesToReplace.FirstOrDefault(c => c.Source.Matches(typeSpec));
             if (mapped == null) return typeReference; //if we are not mapping the type here, then don't do anything...
 
             return TypeReferenceFor(mapped.Target, scope).WithSameTypeModifiersAs(typeReference);
@@ -554,39 +554,38 @@ namespace AssemblyUpdater.Steps
         /// For a generic parameter the index comes either from the original's position (wildcard)
         /// or from the target name's place in the target's generic argument list.
         /// </summary>
-        private TypeReference ResolveTypeReferenceSpec(TypeReferenceSpec targetTypeSpec, TypeReference tbm, MethodReference replacement, MemberReferenceReplacementConfig update, TypeReference scope)
+        private TypeReference ResolveTypeReferenceSpec(TypeReferenceSpec targetTypeSpec, TypeReference originalType, MethodReference replacement, MemberReferenceReplacementConfig update, TypeReference scope)
         {
-            var typeRef = tbm.GetElementType() ?? tbm;
-            if (!typeRef.IsGenericParameter)
+            var elementType = originalType.GetElementType() ?? originalType;
+            if (!elementType.IsGenericParameter)
             {
                 return
                     ResolvePossibleMappedType(
-                        targetTypeSpec.IsWildcard() ? tbm : TypeReferenceFor(targetTypeSpec, scope).WithSameTypeModifiersAs(tbm), scope);
+                        targetTypeSpec.IsWildcard() ? originalType : TypeReferenceFor(targetTypeSpec, scope).WithSameTypeModifiersAs(originalType), scope);
             }
 
             //otherwise, we know its a generic parameter, so find the generic type that matches the type reference name
-            var updatedSourceMemberReferenceSpec = update.Target;
             // For example, target generic arguments ["T", "U"] with an element type named U give
             // index 1. The name must appear in that list.
             var index =
                 targetTypeSpec.IsWildcard()
-                    ? ((GenericParameter) typeRef).Position
-                    : updatedSourceMemberReferenceSpec.GenericArguments.IndexOf(targetTypeSpec.EntityName);
-            return ((TypeReference) replacement.GenericParameters[index]).WithSameTypeModifiersAs(tbm);
+                    ? ((GenericParameter) elementType).Position
+                    : update.Target.GenericArguments.IndexOf(targetTypeSpec.EntityName);
+            return replacement.GenericParameters[index].WithSameTypeModifiersAs(originalType);
         }
 
         /// <summary>
         /// A generic parameter maps to the replacement's parameter at the same position. Any other
         /// type is resolved to its definition and then mapped.
         /// </summary>
-        private TypeReference ResolveCecilTypeReference(TypeReference tbm, MethodReference replacement, TypeReference scope)
+        private TypeReference ResolveCecilTypeReference(TypeReference originalType, MethodReference replacement, TypeReference scope)
         {
-            if ((tbm.GetElementType() ?? tbm) is GenericParameter typeRef)
+            if ((originalType.GetElementType() ?? originalType) is GenericParameter genericParameter)
             {
-                return replacement.GenericParameters[typeRef.Position];
+                return replacement.GenericParameters[genericParameter.Position];
             }
 
-            return ResolvePossibleMappedType(ResolveTypeDefinition(tbm), scope);
+            return ResolvePossibleMappedType(ResolveTypeDefinition(originalType), scope);
         }
 
         /// <summary>
@@ -635,20 +634,20 @@ namespace AssemblyUpdater.Steps
             for (var i = 0; i < paramTypes.Count; i++)
             {
                 ParameterDefinition paramDef = null;
-                var ptr = originalParams[i].ParameterType;
+                var originalParamType = originalParams[i].ParameterType;
                 // For a generic parameter the spec type is ignored. The parameter is taken from
                 // the new method's generic parameters or from its declaring type's, by position.
-                if (ptr.IsGenericParameter)
+                if (originalParamType.IsGenericParameter)
                 {
                     //if i need to fill in a generic parameter, look at the declaring type or the method
-                    var gp = (GenericParameter) ptr;
-                    if (gp.Type == GenericParameterType.Method)
-                        paramDef = new ParameterDefinition(reference.GenericParameters[gp.Position]);
+                    var genericParameter = (GenericParameter) originalParamType;
+                    if (genericParameter.Type == GenericParameterType.Method)
+                        paramDef = new ParameterDefinition(reference.GenericParameters[genericParameter.Position]);
                     else
-                        paramDef = new ParameterDefinition(reference.DeclaringType.GetElementType().GenericParameters[gp.Position]);
+                        paramDef = new ParameterDefinition(reference.DeclaringType.GetElementType().GenericParameters[genericParameter.Position]);
                 }
                 else
-                    paramDef = ParameterDefinitionFor(reference, paramTypes[i], targetType, ptr);
+                    paramDef = ParameterDefinitionFor(reference, paramTypes[i], targetType, originalParamType);
 
                 reference.Parameters.Add(paramDef);
             }

@@ -45,10 +45,10 @@ static class Program
         return output;
     }
 
-    // Part 001: a client compiled against Calc.Sum is rewritten to call Calc.Add.
+    // The assembly updater step: a client compiled against Calc.Sum is rewritten to call Calc.Add.
     static void AssemblyUpdaterExample()
     {
-        Console.WriteLine("== 001 assembly updater step");
+        Console.WriteLine("== assembly updater step");
         var library = CompileLibrary("Lib", "namespace Lib { public class Calc { public int Sum(int a, int b) => 0; public int Add(int a, int b) => a + b; } }");
         var client = CompileLibrary("Client", "public static class Client { public static int Run() => new Lib.Calc().Sum(1, 2); }", library);
         var resolver = new DefaultAssemblyResolver();
@@ -68,10 +68,10 @@ static class Program
         Console.WriteLine("after:  {0}", Call());
     }
 
-    // Part 003: one rule moves StringBuilder from an old namespace to System.Text.
+    // The C# source updater: one rule moves StringBuilder from an old namespace to System.Text.
     static void SourceUpdaterExample()
     {
-        Console.WriteLine("== 003 C# source updater");
+        Console.WriteLine("== C# source updater");
         var config = new ConfigurationProvider();
         config.MoveToNamespace.Add(new MoveToNamespaceConfig { Source = new TypeReferenceSpec(null, "Old.Text", "StringBuilder"), Target = "System.Text" });
         var source = new SourceFile { FileName = "Client.cs", Contents = "using Old.Text;\nclass Client { StringBuilder text = new StringBuilder(); }" };
@@ -86,10 +86,11 @@ static class Program
             Console.WriteLine("-> {0}:\n{1}", updated.FileName, updated.Contents);
     }
 
-    // Part 002: the host's part: find each port's widget through [Widget], create it, draw it.
+    // The value port widgets, the example playing the host: find each port's widget through
+    // [Widget], create it, draw it.
     static void PortWidgetExample()
     {
-        Console.WriteLine("== 002 value port widgets");
+        Console.WriteLine("== value port widgets");
         var defaults = new Dictionary<string, object>();
         var ports = new ValuePort[] { new ValueInput("count", typeof(int), defaults), new ValueInput("target", typeof(int?), defaults), new ValueOutput("sum", typeof(float), defaults) };
         foreach (var port in ports)
@@ -116,10 +117,10 @@ static class Program
         }
     }
 
-    // Part 004: two feature files in a temp folder, then the usage queries.
+    // FeatureValidator: two feature files in a temp folder, then the usage queries.
     static void FeatureValidatorExample()
     {
-        Console.WriteLine("== 004 FeatureValidator");
+        Console.WriteLine("== FeatureValidator");
         var dir = Directory.CreateTempSubdirectory().FullName;
         var player = Path.Combine(dir, "Player.features");
         var editor = Path.Combine(dir, "Editor.features");

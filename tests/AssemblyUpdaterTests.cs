@@ -1,7 +1,7 @@
 /*
- * Part 001, job J10: the member reference replacer step run over a compiled client assembly, which
- * is then saved, loaded and run against the library that holds the new members; and a target that
- * does not resolve is reported and cancels the update.
+ * The assembly updater's member reference replacer step run over a compiled client assembly,
+ * which is then saved, loaded and run against the library that holds the new members; and a
+ * target that does not resolve is reported and cancels the update.
  */
 using System.Collections.Generic;
 using System.IO;
@@ -104,7 +104,7 @@ public static class Client {
     }
 
     [Fact]
-    public void J10_RewritesMemberReferencesInCompiledCode()
+    public void RewritesMemberReferencesInCompiledCode()
     {
         var int32 = Type("System", "Int32");
         var (context, log, library) = Update(ClientSource,

@@ -1,6 +1,6 @@
 /*
- * Part 003: the C# source updater run through its public call on sources compiled against a real
- * "Api" reference assembly, one test a job (J1 to J9).
+ * The C# source updater run through its public call on sources compiled against a real
+ * "Api" reference assembly, one test a job.
  */
 using System;
 using System.Collections.Generic;
@@ -76,7 +76,7 @@ namespace Old {
     }
 
     [Fact]
-    public void J1_MovesTypesToAnotherNamespace()
+    public void MovesTypesToAnotherNamespace()
     {
         var config = new ConfigurationProvider();
         foreach (var name in new[] { "Widget", "Gadget", "Box`1", "TagAttribute", "WidgetExtensions" })
@@ -92,7 +92,7 @@ namespace Old {
     }
 
     [Fact]
-    public void J2_RetargetsDirectlyInvokedCallsOnly()
+    public void RetargetsDirectlyInvokedCallsOnly()
     {
         var pipe = Type("Old", "Pipe");
         var config = new ConfigurationProvider();
@@ -106,7 +106,7 @@ namespace Old {
     }
 
     [Fact]
-    public void J3_ReplacesMemberReferencesQualifiedAsRequired()
+    public void ReplacesMemberReferencesQualifiedAsRequired()
     {
         var config = new ConfigurationProvider();
         config.MemberReferencesToReplace.Add(new MemberReferenceReplacementConfig { Source = Member(Type("Old", "Api"), "Get"), Target = Member(Type("New.Ns", "Api"), "Fetch") });
@@ -121,7 +121,7 @@ namespace Old {
     }
 
     [Fact]
-    public void J4_ReplacesTypeReferencesKeepingTypeArguments()
+    public void ReplacesTypeReferencesKeepingTypeArguments()
     {
         var config = new ConfigurationProvider();
         config.TypesToReplace.Add(new TypeReplacementConfig { Source = Type("Old", "Tint"), Target = Type("New.Ns", "Hue") });
@@ -133,7 +133,7 @@ namespace Old {
     }
 
     [Fact]
-    public void J5_ReplacesPropertyShortcutByComponentLookup()
+    public void ReplacesPropertyShortcutByComponentLookup()
     {
         var config = new ConfigurationProvider();
         config.PropertiesToReplace.Add(new PropertyReplacementConfig { Source = Member(Type("Old", "Component"), "body", false), Target = Type("Old", "Body") });
@@ -144,7 +144,7 @@ namespace Old {
     }
 
     [Fact]
-    public void J6_ReplacesStringBasedCallsNamingAKnownType()
+    public void ReplacesStringBasedCallsNamingAKnownType()
     {
         var config = new ConfigurationProvider();
         config.StringBasedMethodsToReplace.Add(Member(Type("Old", "Component"), "AddComponent", true, Type("System", "String")));
@@ -157,7 +157,7 @@ namespace Old {
     }
 
     [Fact]
-    public void J7_RemovesStatementsUsingRemovedMembers()
+    public void RemovesStatementsUsingRemovedMembers()
     {
         var component = Type("Old", "Component");
         var config = new ConfigurationProvider();
@@ -170,7 +170,7 @@ namespace Old {
     }
 
     [Fact]
-    public void J8_ChangesSignaturesOfMethodsInDerivedTypes()
+    public void ChangesSignaturesOfMethodsInDerivedTypes()
     {
         var config = new ConfigurationProvider();
         config.MethodSignatureChanges.Add(new MethodSignatureChangeConfig { Source = Member(Type("Old", "Component"), "OnHit", true, Type("System", "Int32")), NewParameterList = "Old.Body other" });
@@ -181,7 +181,7 @@ namespace Old {
     }
 
     [Fact]
-    public void J9_VisitsOnlyFilesWithIssuesUnlessForcedAndReportsThem()
+    public void VisitsOnlyFilesWithIssuesUnlessForcedAndReportsThem()
     {
         var config = new ConfigurationProvider();
         config.MemberReferencesToReplace.Add(new MemberReferenceReplacementConfig { Source = Member(Type("Old", "Api"), "Get"), Target = Member(Type("New.Ns", "Api"), "Fetch"), ForceUpdateRound = true });

@@ -1,5 +1,5 @@
 /*
- * Job J13: FeatureValidator reads the checked files and answers usage queries; unknown features
+ * FeatureValidator reads the checked files and answers usage queries; unknown features
  * are rejected both in a file and in a query.
  */
 using System;

@@ -1,5 +1,5 @@
 /*
- * Jobs J11 and J12: the value port widgets pick colour and handle texture by port type, and the
+ * The value port widgets pick colour and handle texture by port type, and the
  * input widget's inspector metadata reaches the unit's stored default value for its port.
  */
 using System.Collections.Generic;

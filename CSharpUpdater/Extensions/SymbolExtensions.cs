@@ -46,18 +46,18 @@ namespace CSharpUpdater.Extensions {
 		}
 
 		public static TypeReferenceSpec AsTypeReferenceSpec(this ITypeSymbol self) {
-			if (self is IArrayTypeSymbol aTypeSymbol) {
-				var r = aTypeSymbol.ElementType.AsTypeReferenceSpec();
+			if (self is IArrayTypeSymbol arrayType) {
+				var spec = arrayType.ElementType.AsTypeReferenceSpec();
 				// The flag goes on the element type's spec and the rank is not kept, so int[] and
 				// a two-dimensional int array give the same spec.
-				r.IsArray = true;
-				return r;
+				spec.IsArray = true;
+				return spec;
 			}
 
-			if (self is IPointerTypeSymbol pTypeSymbol) {
-				var r = pTypeSymbol.PointedAtType.AsTypeReferenceSpec();
-				r.IsPointer = true;
-				return r;
+			if (self is IPointerTypeSymbol pointerType) {
+				var spec = pointerType.PointedAtType.AsTypeReferenceSpec();
+				spec.IsPointer = true;
+				return spec;
 			}
 
 			// Only top-level types carry a namespace here; a nested type gets null and reaches its

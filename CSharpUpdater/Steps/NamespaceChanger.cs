@@ -282,7 +282,7 @@ namespace CSharpUpdater.Steps
 				.SingleOrDefault(m => m.IsExtensionMethod && m.Parameters.Length == node.ArgumentList.Arguments.Count + 1);
 
 			// extension method not found in movedType or targetType is not an extension method target
-			if (resolvedExtensionCandidate == null || targetType.Type == null || !SymbolEqualityComparer.Default.Equals(resolvedExtensionCandidate.Parameters.First().Type, targetType.Type))
+			if (resolvedExtensionCandidate == null || targetType.Type == null || !_typeComparer.Equals(resolvedExtensionCandidate.Parameters.First().Type, targetType.Type))
 				return false;
 			
 			// Argument types and the remaining parameter types are compared as sets in both
